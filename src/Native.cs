@@ -94,6 +94,9 @@ internal static class Native {
     [DllImport("user32.dll")] internal static extern bool IsWindow(IntPtr hwnd);
     [DllImport("user32.dll")] internal static extern bool IsIconic(IntPtr hwnd);
     [DllImport("user32.dll")] internal static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint pid);
+    [DllImport("combase.dll", CharSet = CharSet.Unicode)] internal static extern int WindowsCreateString(string source, int length, out IntPtr text);
+    [DllImport("combase.dll")] internal static extern int WindowsDeleteString(IntPtr text);
+    [DllImport("combase.dll")] internal static extern int RoGetActivationFactory(IntPtr classId, ref Guid iid, out IntPtr factory);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] internal static extern int GetWindowText(IntPtr hwnd, StringBuilder title, int count);
 
     /// <summary>

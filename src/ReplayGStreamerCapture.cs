@@ -158,7 +158,7 @@ internal sealed class ReplayGStreamerCapture : IDisposable {
 
     /// <summary>
     /// Crops the window horizontally to the output aspect ratio, centred. With a 2560x1080 window
-    /// and 1280x720 output, the width is 1620 and crop-x is 470.
+    /// and 1280x720 output, the width is 1920 and crop-x is 320.
     /// </summary>
     private void UpdateBroadcastCrop() {
         SizeInt32 size = broadcastWindow.Size;
