@@ -14,7 +14,6 @@ internal static class Capture {
     /// which the caller must close. A minimized window is refused unless minimized is true.
     /// </summary>
     internal static IntPtr VerifyWindow(IntPtr window, bool minimized, out uint processId) {
-        processId = 0;
         if (!Native.IsWindow(window) || (!minimized && Native.IsIconic(window))
             || Native.GetWindowThreadProcessId(window, out processId) == 0) {
             throw new InvalidOperationException("The iRacing window is closed or minimized.");

@@ -38,6 +38,34 @@ internal static class Replayer {
     }
 
     /// <summary>
+    /// Scales the texture into the slot, through GStreamer first when converter is set. A keyed slot
+    /// is taken with key 0 and handed to the parent with key 1.
+    /// </summary>
+    private static void Draw(GpuDevice gpu, ReplayGStreamerCapture converter, IntPtr texture, SizeInt32 size, Slot slot,
+        out double submitMs, out double waitMs) {
+        if (slot.Mutex != IntPtr.Zero) {
+            Native.Check(Native.Method<Native.AcquireKey>(slot.Mutex, 8)(slot.Mutex, 0, 1000));
+        }
+        if (converter != null) {
+            IntPtr converted = converter.ConvertTexture(texture, size.Width, size.Height, slot.Width, slot.Height);
+            converter.LockDevice();
+            try {
+                gpu.Scale(converted, slot, out submitMs, out waitMs);
+            }
+            finally {
+                converter.UnlockDevice();
+                converter.ReleaseSample();
+            }
+        }
+        else {
+            gpu.Scale(texture, slot, out submitMs, out waitMs);
+        }
+        if (slot.Mutex != IntPtr.Zero) {
+            Native.Check(Native.Method<Native.ReleaseKey>(slot.Mutex, 9)(slot.Mutex, 1));
+        }
+    }
+
+    /// <summary>
     /// Serves replay frames over stdio: each "frame" line on stdin scales the newest capture into a
     /// free slot and gets a record on stdout; "release id" frees that slot again. Returns 0 when
     /// stdin closes.
@@ -96,27 +124,7 @@ internal static class Replayer {
                                     }
                                     IntPtr texture = ((DxgiAccess) frame.Surface).GetInterface(ref textureId);
                                     try {
-                                        // The parent opens a keyed slot with key 1, after it is drawn.
-                                        if (keyed) {
-                                            Native.Check(Native.Method<Native.AcquireKey>(slot.Mutex, 8)(slot.Mutex, 0, 1000));
-                                        }
-                                        if (converter != null) {
-                                            IntPtr converted = converter.ConvertTexture(texture, size.Width, size.Height, width, height);
-                                            converter.LockDevice();
-                                            try {
-                                                gpu.Scale(converted, slot, out submitMs, out waitMs);
-                                            }
-                                            finally {
-                                                converter.UnlockDevice();
-                                                converter.ReleaseSample();
-                                            }
-                                        }
-                                        else {
-                                            gpu.Scale(texture, slot, out submitMs, out waitMs);
-                                        }
-                                        if (keyed) {
-                                            Native.Check(Native.Method<Native.ReleaseKey>(slot.Mutex, 9)(slot.Mutex, 1));
-                                        }
+                                        Draw(gpu, converter, texture, size, slot, out submitMs, out waitMs);
                                     }
                                     finally {
                                         Native.Release(ref texture);

@@ -23,7 +23,7 @@ public sealed class ReplayerTests : IDisposable {
         return (game, game.StandardOutput.ReadLine()!);
     }
 
-    private Process Replayer(string arguments, string bin = "") => Start("mono", $"{Path.Combine(bin == "" ? Bin : bin, "Replayer.exe")} {arguments}");
+    private Process Replayer(string arguments, string? bin = null) => Start("mono", $"{Path.Combine(bin ?? Bin, "Replayer.exe")} {arguments}");
 
     private static BinaryReader Request(Process replayer, string line) {
         replayer.StandardInput.WriteLine(line);
