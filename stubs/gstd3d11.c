@@ -13,7 +13,7 @@
 #define D3D11_CAPS(formats) GST_VIDEO_CAPS_MAKE_WITH_FEATURES("memory:D3D11Memory", formats)
 #define TEXTURE_QUARK g_quark_from_static_string("d3d11-texture")
 
-extern Display *display(void);
+extern int IsWindow(unsigned long window);
 extern XImage *window_image(unsigned long window, int x, int width);
 extern void copy_image(XImage *image, unsigned char *out, int stride);
 extern void *texture_new(int width, int height);
@@ -141,7 +141,6 @@ static gboolean src_unlock_stop(GstBaseSrc *base) {
 
 static GstFlowReturn src_create(GstPushSrc *push, GstBuffer **buffer) {
     D3D11Src *self = (D3D11Src *) push;
-    XWindowAttributes attributes;
     XImage *image;
     GstMapInfo map;
     guint x, width;
@@ -156,7 +155,7 @@ static GstFlowReturn src_create(GstPushSrc *push, GstBuffer **buffer) {
         width = self->crop_width;
         GST_OBJECT_UNLOCK(self);
         if ((image = window_image(self->window, x, width))) break;
-        if (!display() || !XGetWindowAttributes(display(), self->window, &attributes)) return GST_FLOW_EOS;
+        if (!IsWindow(self->window)) return GST_FLOW_EOS;
     }
     if (image->width != self->width || image->height != self->height) {
         gchar *s = g_strdup_printf("video/x-raw(memory:D3D11Memory),format=BGRA,width=%d,height=%d,"
