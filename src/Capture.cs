@@ -11,10 +11,10 @@ using Windows.Graphics.Capture;
 internal static class Capture {
     /// <summary>
     /// Returns the owning process, opened with SYNCHRONIZE and PROCESS_QUERY_LIMITED_INFORMATION,
-    /// which the caller must close. A minimized window is refused unless minimized is true.
+    /// which the caller must close. A minimized window is refused unless allowMinimized is true.
     /// </summary>
-    internal static IntPtr VerifyWindow(IntPtr window, bool minimized, out uint processId) {
-        if (!Native.IsWindow(window) || (!minimized && Native.IsIconic(window))
+    internal static IntPtr VerifyWindow(IntPtr window, bool allowMinimized, out uint processId) {
+        if (!Native.IsWindow(window) || (!allowMinimized && Native.IsIconic(window))
             || Native.GetWindowThreadProcessId(window, out processId) == 0) {
             throw new InvalidOperationException("The iRacing window is closed or minimized.");
         }

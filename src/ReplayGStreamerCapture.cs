@@ -233,8 +233,8 @@ internal sealed class ReplayGStreamerCapture : IDisposable {
         if (gst_app_src_push_buffer(input, buffer) != 0) {
             throw new InvalidDataException("The replay texture stream stopped.");
         }
-        IntPtr convertedSample = Pull(true);
-        IntPtr converted = gst_buffer_peek_memory(convertedSample, 0);
+        IntPtr convertedBuffer = Pull(true);
+        IntPtr converted = gst_buffer_peek_memory(convertedBuffer, 0);
         if (converted == IntPtr.Zero || gst_is_d3d11_memory(converted) == 0) {
             throw new InvalidDataException("Expected a D3D11 texture.");
         }
