@@ -190,7 +190,7 @@ float4 ps(V v):SV_TARGET {
         const uint DONOTFLUSH = 1;
         Native.GetData readback = Native.Method<Native.GetData>(Context, 29);
         int status;
-        while ((status = readback(Context, query, out data, (uint) sizeof(int), DONOTFLUSH)) == 1) {
+        while ((status = readback(Context, query, out data, sizeof(int), DONOTFLUSH)) == 1) {
             if (Stopwatch.GetTimestamp() > timeout) throw new Exception("GPU capture stalled.");
             waiter.Sleep(0.0002);
         }

@@ -330,8 +330,8 @@ internal sealed class ReplayGStreamerCapture : IDisposable {
                             try {
                                 // Any padding or stride would change the size, so only tightly
                                 // packed frames are accepted.
-                                if ((UIntPtr)gst_buffer_get_size(buffer) != pixelSize
-                                    || (UIntPtr)gst_buffer_extract(buffer, UIntPtr.Zero, pixels, pixelSize) != pixelSize) {
+                                if (gst_buffer_get_size(buffer) != pixelSize
+                                    || gst_buffer_extract(buffer, UIntPtr.Zero, pixels, pixelSize) != pixelSize) {
                                     throw new InvalidDataException("Unexpected GStreamer video frame layout.");
                                 }
                             }
